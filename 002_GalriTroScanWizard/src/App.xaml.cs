@@ -21,6 +21,11 @@ namespace GalriTro.ScanWizard
         private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
         /// <summary>
+        /// The running application, typed as App.
+        /// </summary>
+        public static new App Current => (App)Application.Current;
+
+        /// <summary>
         /// Must be assigned before InitializeScanningParameters runs, because every branch there
         /// reads it.
         /// </summary>

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using GalriTro.Tools;
 using Windows.ApplicationModel;
 using Windows.Management.Deployment;
-using GalriTro.Latebound;
 
 namespace GalriTro.ScanWizard
 {

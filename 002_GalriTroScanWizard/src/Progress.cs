@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 
 namespace GalriTro.ScanWizard
 {
@@ -55,6 +56,87 @@ namespace GalriTro.ScanWizard
         /// </summary>
         [JsonProperty("total")]
         public int Total { get; set; }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// Reports scanning progress (the engine's Progress message)
+    /// </summary>
+    public class ScanProgress
+    {
+        #region JSON properties
+
+        /// <summary>
+        /// Object being scanned: a file path, or "[pid:N] name" for a process; "..." when unknown
+        /// </summary>
+        [JsonProperty("full_filename")]
+        public string FullFilename { get; set; }
+
+        /// <summary>
+        /// Kind of the object being scanned
+        /// </summary>
+        [JsonProperty("scan_type")]
+        [JsonConverter(typeof(StringEnumConverter))]
+        public View.TargetType ScanType { get; set; }
+
+        /// <summary>
+        /// Counter of all items scanned so far
+        /// </summary>
+        [JsonProperty("total_item_count")]
+        public int TotalItemCount { get; set; }
+
+        /// <summary>
+        /// Counter of infections found so far
+        /// </summary>
+        [JsonProperty("infection_count")]
+        public int InfectionCount { get; set; }
+
+        /// <summary>
+        /// Total scanning progress
+        /// </summary>
+        [JsonProperty("percent_done")]
+        public int Percentage { get; set; }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// How a scan ended
+    /// </summary>
+    public enum ScanResult
+    {
+        Ok,
+        Cancelled,
+        NotAllowed,
+        Failed
+    }
+
+    /// <summary>
+    /// Represents scanning process end (the engine's Done message)
+    /// </summary>
+    public class ScanDone
+    {
+        #region JSON properties
+
+        /// <summary>
+        /// Counter of infections found
+        /// </summary>
+        [JsonProperty("infection_count")]
+        public int InfectionCount { get; set; }
+
+        /// <summary>
+        /// Counter of all items scanned
+        /// </summary>
+        [JsonProperty("scanned_count")]
+        public int ScannedCount { get; set; }
+
+        /// <summary>
+        /// How the scan ended
+        /// </summary>
+        [JsonProperty("result")]
+        [JsonConverter(typeof(StringEnumConverter))]
+        public ScanResult Result { get; set; }
 
         #endregion
     }

@@ -9,14 +9,9 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using GalriTro.Api;
-using GalriTro.ScanWizard.Localization;
-using GalriTro.ScanWizard.Logging;
 using GalriTro.ScanWizard.ScanApiHandlers;
-using GalriTro.ScanWizard.Utils;
 using GalriTro.ScanWizard.ViewModel;
 using GalriTro.Styles;
-using static GalriTro.ScanWizard.Logging.EventDataContext;
-using ComponentCommon = GalriTro.ScanWizard.Common.Common;
 
 namespace GalriTro.ScanWizard.View
 {

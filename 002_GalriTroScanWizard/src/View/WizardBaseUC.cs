@@ -56,5 +56,10 @@ namespace GalriTro.ScanWizard.View
         /// The done scan page UI shows.
         /// </summary>
         Done,
+
+        /// <summary>
+        /// The next page is being started.
+        /// </summary>
+        Starting,
     }
 }

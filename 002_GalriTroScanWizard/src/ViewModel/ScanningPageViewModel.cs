@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.ComponentModel;
 using System.Windows;
-using GalriTro.ScanWizard.Configuration;
 using GalriTro.ScanWizard.View;
 using GalriTro.Scan.Api;
 using NLog;
