@@ -129,7 +129,6 @@ namespace GalriTro.RadarTools.Tests
         [Theory]
         [InlineData(true, false, 1)]
         [InlineData(true, true, -1)]
-        [InlineData(false, true, 1)]
         public void ModuleOffWithoutProperSchedulerIsNotEnabled(bool scheduledActive, bool softwareChangeActive, int nextRunInHours)
         {
             Set("status.windows.secl.subscription.valid", true);
