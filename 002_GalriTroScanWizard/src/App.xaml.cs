@@ -317,11 +317,13 @@ namespace GalriTro.ScanWizard
                 Microsoft.Win32.RegistryView.Registry32))
             {
 
-                var subKey = lm?.OpenSubKey(@"Software\JalviBex_Debug\OneClient");
                 var disableAnimationRendering = 0;
-                if (subKey != null)
+                using (var subKey = lm?.OpenSubKey(@"Software\JalviBex_Debug\OneClient"))
                 {
-                    disableAnimationRendering = (int)subKey.GetValue("DisableScanWizardAnimation", 0x0);
+                    if (subKey != null)
+                    {
+                        disableAnimationRendering = (int)subKey.GetValue("DisableScanWizardAnimation", 0x0);
+                    }
                 }
 
                 // Only the exact value 1 disables animation. A missing key or value leaves it

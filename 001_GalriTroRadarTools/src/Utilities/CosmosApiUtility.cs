@@ -150,6 +150,7 @@ namespace GalriTro.RadarTools.Utilities
             catch (Exception ex)
             {
                 Log.Error(ex, $"Unable to initialize main status settings api. Product status update would not be feasible.");
+                _instance._cosmos.Dispose();
                 _instance = null;
             }
         }

@@ -13,10 +13,12 @@ namespace GalriTro.ScanWizard.Helpers
             // open the native side x86 keys
             using (var localMachine32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
             {
-                var keyResult = localMachine32?.OpenSubKey(keyPath);
-                // A missing key or value, or a non-string value, yields null.
-                string value = keyResult?.GetValue(valueName) as string;
-                return value;
+                using (var keyResult = localMachine32?.OpenSubKey(keyPath))
+                {
+                    // A missing key or value, or a non-string value, yields null.
+                    string value = keyResult?.GetValue(valueName) as string;
+                    return value;
+                }
             }
         }
     }

@@ -564,6 +564,7 @@ namespace GalriTro.ScanWizard.View
             {
                 // Leave the spinner where it is, but continue to next page. Keep the forms stopped for better visual feedback
                 StopSectorAnimations(true);
+                App.Current.ScanAPI.OnProgress -= OnScanProgressInternal;
                 NavigateToNextPage();
             }
             else
