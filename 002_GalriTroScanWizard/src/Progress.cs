@@ -144,7 +144,7 @@ namespace GalriTro.ScanWizard
     /// <summary>
     /// Event argument class for progress progress updates
     /// </summary>
-    public class ScanningProgessEventArgs : EventArgs
+    public class ScanningProgressEventArgs : EventArgs
     {
         /// <summary>
         /// Current scanning percentage value
@@ -160,7 +160,7 @@ namespace GalriTro.ScanWizard
     /// <summary>
     /// Event argument class on change of cleaning progress
     /// </summary>
-    public class CleaningProgessEventArgs : EventArgs
+    public class CleaningProgressEventArgs : EventArgs
     {
         /// <summary>
         /// Current cleaning percentage value
@@ -214,7 +214,7 @@ namespace GalriTro.ScanWizard
             }
         }
 
-        private const string EXCLTUDE_ACTION = "exclude";
+        private const string EXCLUDE_ACTION = "exclude";
 
         /// <summary>
         /// Static: it works on the App's shared scan data, not on this instance.
@@ -240,7 +240,7 @@ namespace GalriTro.ScanWizard
             var excludedInfectionsList = new List<Infection>();
             foreach(var infection in Infections)
             {
-                if(infection.DefaultAction == EXCLTUDE_ACTION)
+                if(infection.DefaultAction == EXCLUDE_ACTION)
                 {
                     // The copy is taken before the reset, so Exclusions keeps "exclude" as its
                     // default action.
@@ -271,7 +271,7 @@ namespace GalriTro.ScanWizard
                 _scanningPercentage = value;
 
                 ProgressChanged?.Invoke(this,
-                                        new ScanningProgessEventArgs()
+                                        new ScanningProgressEventArgs()
                                         {
                                             Percentage = value,
                                             Infections = InfectionsCount != 0
@@ -292,7 +292,7 @@ namespace GalriTro.ScanWizard
                 _cleaningPercentage = value;
 
                 CleaningChanged?.Invoke(this,
-                                        new CleaningProgessEventArgs()
+                                        new CleaningProgressEventArgs()
                                         {
                                             Percentage = value
                                         }
@@ -420,7 +420,7 @@ namespace GalriTro.ScanWizard
         /// <summary>
         /// Cleaning was not completed successfully
         /// </summary>
-        public bool IncompleClean { get; set; }
+        public bool IncompleteClean { get; set; }
 
         /// <summary>
         /// Scanning was not completed successfully
@@ -433,12 +433,12 @@ namespace GalriTro.ScanWizard
         /// <summary>
         /// Delegate to notify progress of scanning
         /// </summary>
-        public EventHandler<ScanningProgessEventArgs> ProgressChanged { get; set; }
+        public EventHandler<ScanningProgressEventArgs> ProgressChanged { get; set; }
 
         /// <summary>
         /// Delegate to notify progress of cleaning
         /// </summary>
-        public EventHandler<CleaningProgessEventArgs> CleaningChanged { get; set; }
+        public EventHandler<CleaningProgressEventArgs> CleaningChanged { get; set; }
 
         /// <summary>
         /// Delegate to notify if scanning was stopped

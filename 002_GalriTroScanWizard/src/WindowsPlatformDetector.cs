@@ -54,10 +54,10 @@ namespace GalriTro.ScanWizard
 			}
 
 			bool result;
-			ushort currentProcessId, stabilityOsValueClassic;
+			ushort processMachine, nativeMachine;
 			// The second out value is the native machine of the host. For example, 0xAA64 is
 			// IMAGE_FILE_MACHINE_ARM64, so this is true even when the process runs emulated.
-			result = isWow64Process2(GetCurrentProcess(), out currentProcessId, out stabilityOsValueClassic);
+			result = isWow64Process2(GetCurrentProcess(), out processMachine, out nativeMachine);
 
 			if (!result)
 			{
@@ -66,7 +66,7 @@ namespace GalriTro.ScanWizard
 
 			// Any failure on the way returns false, so callers cannot tell "not ARM64" from
 			// "unknown".
-			return stabilityOsValueClassic == 0xAA64;
+			return nativeMachine == 0xAA64;
 		}
     }
 }

@@ -23,7 +23,7 @@ namespace GalriTro.ScanWizard.View
         /// Multiplying by this converts degrees to fractions of a full turn.
         /// </summary>
         private const double _angleReciprocal = 1d / 360d;
-        private const double _animationLenght = 10800d;
+        private const double _animationLength = 10800d;
 
         private static GalriTro.Api.ScanApi ScanAPI
         {
@@ -123,11 +123,11 @@ namespace GalriTro.ScanWizard.View
                     break;
                 case ColorMode.HighContrast:
                     {
-                        var brush1 = TryFindResource("Brush.Window.Background") as SolidColorBrush;
-                        var lightColor = brush1.Color.Lighten(15u);
+                        var brush = TryFindResource("Brush.Window.Background") as SolidColorBrush;
+                        var lightColor = brush.Color.Lighten(15u);
                         // Lighten leaves the colour unchanged when it cannot go lighter. Darkening
                         // instead keeps the ellipse distinct from the window background.
-                        if (lightColor == brush1.Color)
+                        if (lightColor == brush.Color)
                         {
                             lightColor = lightColor.Darken(15u);
                         }
@@ -184,7 +184,7 @@ namespace GalriTro.ScanWizard.View
         /// </summary>
         private double GetEndSpeedRatio()
         {
-            TimeSpan wholeTime = TimeSpan.FromSeconds(_animationLenght);
+            TimeSpan wholeTime = TimeSpan.FromSeconds(_animationLength);
             TimeSpan? current = _cleaningSB.GetCurrentTime(this);
             if (!current.HasValue)
             {
@@ -345,8 +345,8 @@ namespace GalriTro.ScanWizard.View
                 To = degrees
             };
 
-            doubleAnimationwhite.Duration = new Duration(TimeSpan.FromSeconds(_animationLenght));
-            doubleAnimation.Duration = new Duration(TimeSpan.FromSeconds(_animationLenght));
+            doubleAnimationwhite.Duration = new Duration(TimeSpan.FromSeconds(_animationLength));
+            doubleAnimation.Duration = new Duration(TimeSpan.FromSeconds(_animationLength));
 
             storyboard.Children.Add(doubleAnimationwhite);
             storyboard.Children.Add(doubleAnimation);

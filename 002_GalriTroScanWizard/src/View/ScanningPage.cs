@@ -406,7 +406,7 @@ namespace GalriTro.ScanWizard.View
         {
             var scanProgress = JsonConvert.DeserializeObject<ScanProgress>(e.Content);
 
-            bool progressFullFilenameLength = (scanProgress.FullFilename != "...");
+            bool isFullFilenameKnown = (scanProgress.FullFilename != "...");
 
             // The first event decides the starting phase. A file-only scan starts with files, a
             // process entry ("[pid") starts with memory, and any other real name starts with
@@ -422,7 +422,7 @@ namespace GalriTro.ScanWizard.View
                 {
                     InitMemoryScan();
                 }
-                else if (progressFullFilenameLength == true)
+                else if (isFullFilenameKnown == true)
                 {
                     InitSystemScan();
                 }
@@ -430,7 +430,7 @@ namespace GalriTro.ScanWizard.View
                 _counterSB.Begin(this, true);
                 // in the case of memory scan, we do not receive progress information until memory scan is completed,
                 // so let's not force ourselves to handle any progress info here
-                if (progressFullFilenameLength == false)
+                if (isFullFilenameKnown == false)
                 {
                     // With a "..." filename nothing is stored. Unless this is a file-only scan,
                     // the phase stays Initial, so the next event takes this branch again.

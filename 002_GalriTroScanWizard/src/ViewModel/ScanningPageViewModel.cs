@@ -5,7 +5,6 @@ using System.Windows;
 using GalriTro.ScanWizard.View;
 using GalriTro.Scan.Api;
 using NLog;
-using EventHandler = GalriTro.Api.SettingChangedHandler;
 
 namespace GalriTro.ScanWizard.ViewModel
 {
@@ -17,7 +16,7 @@ namespace GalriTro.ScanWizard.ViewModel
     private const string _protectionStateSetting = "status.windows.av.computer_security_protection_status";
     private const string _globalExclusionsTableSetting = "windows.scanning_exclusions.global_exclusions";
     private const string _excludedByAdminTableSetting = "windows.scanning_exclusions.excluded_paths_by_admin";
-    private const string _UpdatingState = "Updating";
+    private const string _updatingState = "Updating";
     private bool _scanStarted;
     private bool _stopButtonEnabled = true;
     private ProgramOptions _programOptions = null;
@@ -100,7 +99,7 @@ namespace GalriTro.ScanWizard.ViewModel
     {
       // Only the exact "Updating" status blocks the scan, so null or any other value lets it
       // start.
-      return _protectionState != _UpdatingState;
+      return _protectionState != _updatingState;
     }
 
     public void StartScan()
