@@ -13,7 +13,7 @@ namespace GalriTro.ScanWizard
     /// </summary>
     public class ExclusionHandler
     {
-        private static readonly Logger _logger = (Logger)LogManager.GetCurrentClassLogger();
+        private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
         private static ScanningTaskData ScanTaskData => (Application.Current as App).ScanTaskData;
 

@@ -27,23 +27,23 @@ namespace GalriTro.ScanWizard
 
             var localizedSuffix = "";
 
-            if (action.ToString().ToUpperInvariant() == "NONE")
+            if (action.ToUpperInvariant() == "NONE")
             {
                 localizedSuffix = "ScanWizard.ResultActionNone";
             }
-            else if (action.ToString().ToUpperInvariant() == "CLEAN")
+            else if (action.ToUpperInvariant() == "CLEAN")
             {
                 localizedSuffix = "ScanWizard.ResultActionClean";
             }
-            else if (action.ToString().ToUpperInvariant() == "DELETE")
+            else if (action.ToUpperInvariant() == "DELETE")
             {
                 localizedSuffix = "ScanWizard.ResultActionDelete";
             }
-            else if (action.ToString().ToUpperInvariant() == "QUARANTINE")
+            else if (action.ToUpperInvariant() == "QUARANTINE")
             {
                 localizedSuffix = "ScanWizard.ResultActionQuarantine";
             }
-            else if (action.ToString().ToUpperInvariant() == "EXCLUDE")
+            else if (action.ToUpperInvariant() == "EXCLUDE")
             {
                 localizedSuffix = "ScanWizard.ResultActionExclude";
             }

@@ -195,7 +195,7 @@ namespace GalriTro.ScanWizard
                     _logger.Info("Unregistering package " + package.Id.FullName + "...");
                     try
                     {
-                        var deprovisionResult = await packageManager.DeprovisionPackageForAllUsersAsync(package.Id.FamilyName).AsTask().ConfigureAwait(false);
+                        await packageManager.DeprovisionPackageForAllUsersAsync(package.Id.FamilyName).AsTask().ConfigureAwait(false);
                     }
                     catch (Exception ex)
                     {
@@ -216,7 +216,7 @@ namespace GalriTro.ScanWizard
                     _logger.Info("Removing staged package if still any...");
                     try
                     {
-                        var deprovisionResult = await packageManager.RemovePackageAsync(package.Id.FullName, RemovalOptions.None).AsTask().ConfigureAwait(false);
+                        await packageManager.RemovePackageAsync(package.Id.FullName, RemovalOptions.None).AsTask().ConfigureAwait(false);
                     }                    
                     catch (Exception ex)
                     {

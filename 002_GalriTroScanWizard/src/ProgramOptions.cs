@@ -208,7 +208,7 @@ namespace GalriTro.ScanWizard
             // Unlike the constructor's checks, this throws on a null args array.
             string timeoutStr = args.Where((string arg) => arg.StartsWith(_timeout, StringComparison.OrdinalIgnoreCase))
                                     .Select((string str) => str.Substring(_timeout.Length))
-                                    .FirstOrDefault<string>();
+                                    .FirstOrDefault();
 
             if (timeoutStr == null)
             {

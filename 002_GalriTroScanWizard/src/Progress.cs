@@ -198,7 +198,7 @@ namespace GalriTro.ScanWizard
         /// </summary>
         public bool IsCleaningNeeded()
         {
-            var infectionsWithoutIgnoredFiles = Infections.Where(c => c.DefaultAction != "exclude" && c.DefaultAction != "none").ToList();
+            var infectionsWithoutIgnoredFiles = Infections.Where(c => c.DefaultAction != EXCLUDE_ACTION && c.DefaultAction != "none").ToList();
 
             return infectionsWithoutIgnoredFiles.Count > 0;
         }
@@ -221,7 +221,7 @@ namespace GalriTro.ScanWizard
         /// </summary>
         public static void EraseExcludeActions()
         {
-            var app = (App)App.Current;
+            var app = App.Current;
             var infections = app.ScanTaskData.Infections;
             foreach (var infection in infections)
             {

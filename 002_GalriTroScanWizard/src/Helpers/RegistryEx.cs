@@ -16,8 +16,7 @@ namespace GalriTro.ScanWizard.Helpers
                 using (var keyResult = localMachine32?.OpenSubKey(keyPath))
                 {
                     // A missing key or value, or a non-string value, yields null.
-                    string value = keyResult?.GetValue(valueName) as string;
-                    return value;
+                    return keyResult?.GetValue(valueName) as string;
                 }
             }
         }

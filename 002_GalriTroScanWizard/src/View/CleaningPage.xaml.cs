@@ -29,7 +29,7 @@ namespace GalriTro.ScanWizard.View
         {
             get
             {
-                return (GalriTro.Api.ScanApi)(System.Windows.Application.Current as GalriTro.ScanWizard.App).ScanAPI;
+                return (System.Windows.Application.Current as GalriTro.ScanWizard.App).ScanAPI;
             }
         }
 
@@ -277,16 +277,14 @@ namespace GalriTro.ScanWizard.View
 
         private void CreateAndStartCleaningDonut()
         {
-            var sb = _cleaningSB;
-
             SolidColorBrush fillBrush = new SolidColorBrush();
             fillBrush.Color = (Color)this.FindResource("Color.MemoryScan");
 
-            this.CreateSector(ref this._cleaningDonut, ref this._cleaningDonutWhite, 99.999, 0.0, fillBrush, sb);
-            sb.Completed += StoryboardCompleted;
+            this.CreateSector(ref this._cleaningDonut, ref this._cleaningDonutWhite, 99.999, 0.0, fillBrush, _cleaningSB);
+            _cleaningSB.Completed += StoryboardCompleted;
             // Begins as controllable, with this page as the containing object. SetSpeedRatio and
             // GetCurrentTime need that to take effect.
-            sb.Begin(this, true);
+            _cleaningSB.Begin(this, true);
         }
 
         private void StoryboardCompleted(object sender, EventArgs e)
